@@ -184,15 +184,19 @@ public sealed class AddinTests
     {
         using var session = new Session();
         var app = session.Ui.Application;
-        LinkReply Refusal() => session.Ask(Request(Sample())).Last();
-        Assert.Equal(("NO_TARGET", "No project is open in Revit."), (Refusal().Code, Refusal().Message));
+        string Refusal()
+        {
+            var reply = session.Ask(Request(Sample())).Last();
+            return reply.Code + ": " + reply.Message;
+        }
+
+        Assert.Equal("NO_TARGET: No project is open in Revit.", Refusal());
         session.Ui.Activate(new Document(app, "Beam") { IsFamilyDocument = true });
-        Assert.Equal(LinkErrors.NoDocument, Refusal().Code);
+        Assert.Equal("NO_TARGET: A family is open in Revit. Open a project to push into.", Refusal());
         session.Ui.Activate(new Document(app, "Shared") { IsReadOnly = true });
-        Assert.Equal(("NO_TARGET", "Shared is read-only."), (Refusal().Code, Refusal().Message));
+        Assert.Equal("NO_TARGET: Shared is read-only.", Refusal());
         session.Ui.Activate(new Document(app, "Empty"));
-        Assert.Equal(("PAYLOAD_INVALID", "The project has no structural framing family. Load one, then push again."),
-            (Refusal().Code, Refusal().Message));
+        Assert.Equal("PAYLOAD_INVALID: The project has no structural framing family. Load one, then push again.", Refusal());
     }
 
     [Fact]

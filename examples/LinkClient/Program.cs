@@ -5,7 +5,7 @@
 using System.IO.Pipes;
 using MivoTix.Revit.Link;
 
-if (args.Length < 2 || !int.TryParse(args[0], out var pid))
+if (args.Length < 2 || !int.TryParse(args[0], out var pid) || (args[1] == LinkMethods.Push && args.Length < 3))
 {
     Console.Error.WriteLine("usage: LinkClient <pid> info | LinkClient <pid> push <file.json>");
     return 2;
