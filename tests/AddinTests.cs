@@ -21,14 +21,17 @@ public sealed class AddinTests
     [Fact]
     public void TheLinkListensFromStartupToShutdownAndTheLogNamesTheRevitYear()
     {
-        var session = new Session();
-        Assert.Equal(LinkReplyKinds.Info, session.Ask(Info).Single().Kind);
-        session.Dispose();
+        string folder;
+        using (var session = new Session())
+        {
+            Assert.Equal(LinkReplyKinds.Info, session.Ask(Info).Single().Kind);
+            folder = session.App.Log.Folder;
+        }
 
         using var pipe = new NamedPipeClientStream(".", RevitLink.PipeName(Environment.ProcessId), PipeDirection.InOut,
             PipeOptions.CurrentUserOnly);
         Assert.Throws<TimeoutException>(() => pipe.Connect(300));
-        var log = File.ReadAllText(Path.Combine(session.App.Log.Folder, $"addin-{DateTime.Now:yyyyMMdd}.log"));
+        var log = File.ReadAllText(Path.Combine(folder, $"addin-{DateTime.Now:yyyyMMdd}.log"));
         Assert.Contains("INFO [2025] MivoTix add-in stopped", log);
     }
 
