@@ -40,9 +40,11 @@ internal sealed class SectionResolver
         for (var i = 0; i < sections.Count; i++)
         {
             var section = sections[i];
-            var symbol = Framing().FirstOrDefault(t => t.Name == section.Name)
-                ?? Duplicate(section)
-                ?? Fallback(section);
+            // Collected once a section: a type made for an earlier section is found here by its name.
+            var framing = Framing();
+            var symbol = framing.FirstOrDefault(t => t.Name == section.Name)
+                ?? Duplicate(section, framing)
+                ?? Fallback(section, framing);
             // An inactive type can't be placed.
             if (!symbol.IsActive)
             {
@@ -62,9 +64,9 @@ internal sealed class SectionResolver
         .ToList();
 
     /// <summary>A new type named after the section, from a type of the family its shape names.</summary>
-    private FamilySymbol? Duplicate(LinkSection section)
+    private FamilySymbol? Duplicate(LinkSection section, List<FamilySymbol> framing)
     {
-        var source = Framing().FirstOrDefault(t => string.Equals(t.FamilyName, section.Shape, StringComparison.OrdinalIgnoreCase))
+        var source = framing.FirstOrDefault(t => string.Equals(t.FamilyName, section.Shape, StringComparison.OrdinalIgnoreCase))
             ?? Load(section.Shape);
         if (source is null)
         {
@@ -106,9 +108,9 @@ internal sealed class SectionResolver
         return family.GetFamilySymbolIds().Select(_doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
     }
 
-    private FamilySymbol Fallback(LinkSection section)
+    private FamilySymbol Fallback(LinkSection section, List<FamilySymbol> framing)
     {
-        var first = Framing().FirstOrDefault()
+        var first = framing.FirstOrDefault()
             ?? throw new LinkException("PAYLOAD_INVALID", "The project has no structural framing family. Load one, then push again.");
         _warnings.Add($"Section {section.Name} (shape {section.Shape}) has no family here; it was given {first.FamilyName}: {first.Name}.");
         return first;
