@@ -175,7 +175,7 @@ namespace Autodesk.Revit.DB
 
     public class Element
     {
-        internal Dictionary<object, Parameter> Parameters = new();
+        internal readonly Dictionary<object, Parameter> Parameters = new();
         internal readonly Dictionary<Guid, Entity> Entities = new();
         internal BuiltInCategory Category;
 
@@ -404,9 +404,9 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public TransactionStatus Commit()
         {
-            var failures = new FailuresAccessor(document.Failures());
-            if (failures.GetFailureMessages().Count > 0
-                && _options.Preprocessor?.PreprocessFailures(failures) == FailureProcessingResult.ProceedWithRollBack)
+            var failures = document.Failures();
+            if (failures.Count > 0
+                && _options.Preprocessor?.PreprocessFailures(new FailuresAccessor(failures)) == FailureProcessingResult.ProceedWithRollBack)
             {
                 RollBack();
                 return TransactionStatus.RolledBack;
