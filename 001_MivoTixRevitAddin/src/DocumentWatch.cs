@@ -60,7 +60,7 @@ internal sealed class DocumentWatch
     {
         // Only the watched document clears the snapshot; closing a background document leaves it
         // alone.
-        if (ReferenceEquals(_now.Doc, doc))
+        if (Equals(_now.Doc, doc))
             _now = new Snapshot(null, "noDocument", "", "");
     }
 
@@ -68,13 +68,13 @@ internal sealed class DocumentWatch
     {
         // Save As changes the title, so the snapshot is rebuilt only when it is the watched
         // document.
-        if (ReferenceEquals(_now.Doc, doc)) Update(doc);
+        if (Equals(_now.Doc, doc)) Update(doc);
     }
 
     public void Touched(Document doc)
     {
         // Only a changed title of the watched document triggers a new snapshot.
-        if (ReferenceEquals(_now.Doc, doc) && _now.Title != doc.Title)
+        if (Equals(_now.Doc, doc) && _now.Title != doc.Title)
             Update(doc);
     }
 

@@ -24,9 +24,10 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentSavedAsEventArgs>? DocumentSavedAs;
         public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
 
-        internal void Closing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
-        internal void SavedAs(Document doc) => DocumentSavedAs?.Invoke(this, new DocumentSavedAsEventArgs(doc));
-        internal void Changed(Document doc) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc));
+        // Like Revit, each event hands its own wrapper of the document.
+        internal void Closing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc.Wrapper()));
+        internal void SavedAs(Document doc) => DocumentSavedAs?.Invoke(this, new DocumentSavedAsEventArgs(doc.Wrapper()));
+        internal void Changed(Document doc) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc.Wrapper()));
     }
 }
 
@@ -109,6 +110,7 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> _elements = new();
         private long _nextId = 1;
         private Units _units = new();
+        private readonly object _identity = new();
 
         public ApplicationServices.Application Application => application;
         public string Title { get; set; } = title;
@@ -149,6 +151,15 @@ namespace Autodesk.Revit.DB
                 symbol.Parameters[p] = new Parameter(v);
             return true;
         }
+
+        /// <summary>
+        /// Another wrapper of this document, equal to it: it shares the elements, and holds the title and state
+        /// as they are now.
+        /// </summary>
+        internal Document Wrapper() => (Document)MemberwiseClone();
+
+        public override bool Equals(object? obj) => obj is Document other && other._identity == _identity;
+        public override int GetHashCode() => _identity.GetHashCode();
 
         internal T Add<T>(T element) where T : Element
         {
