@@ -23,7 +23,7 @@ internal sealed class DocumentWatch
     {
         _revitYear = revitYear;
         // Starts with no document until the first view is activated.
-        _now = new Snapshot(null, "noDocument", "", "");
+        _now = new Snapshot(null, LinkStates.NoDocument, "", "");
     }
 
     public LinkInfo Info(bool busy)
@@ -33,7 +33,7 @@ internal sealed class DocumentWatch
         {
             AddinVersion = App.Version,
             RevitVersion = _revitYear,
-            State = busy && now.State == "ready" ? "busy" : now.State,
+            State = busy && now.State == LinkStates.Ready ? LinkStates.Busy : now.State,
             Document = now.Title,
             Units = now.Units,
         };
@@ -45,13 +45,13 @@ internal sealed class DocumentWatch
         // A document Revit has already released reads as no document instead of throwing on Title.
         if (doc is null || !doc.IsValidObject)
         {
-            _now = new Snapshot(null, "noDocument", "", "");
+            _now = new Snapshot(null, LinkStates.NoDocument, "", "");
             return;
         }
 
-        var state = doc.IsFamilyDocument ? "family"
-            : doc.IsReadOnly ? "readOnly"
-            : "ready";
+        var state = doc.IsFamilyDocument ? LinkStates.Family
+            : doc.IsReadOnly ? LinkStates.ReadOnly
+            : LinkStates.Ready;
 
         _now = new Snapshot(doc, state, doc.Title, LengthUnits(doc));
     }
@@ -61,7 +61,7 @@ internal sealed class DocumentWatch
         // Only the watched document clears the snapshot; closing a background document leaves it
         // alone.
         if (Equals(_now.Doc, doc))
-            _now = new Snapshot(null, "noDocument", "", "");
+            _now = new Snapshot(null, LinkStates.NoDocument, "", "");
     }
 
     public void Renamed(Document doc)

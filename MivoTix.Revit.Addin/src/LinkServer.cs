@@ -146,25 +146,25 @@ internal sealed class LinkServer : IDisposable
                 // is answered.
                 if (request is null) return;
 
-                if (request.Protocol != 1)
+                if (request.Protocol != RevitLink.Protocol)
                 {
-                    Send(LinkReply.Fail("UNSUPPORTED_VERSION",
-                        $"This MivoTix add-in speaks link protocol {1}; update the add-in or the connector."));
+                    Send(LinkReply.Fail(LinkErrors.UnsupportedVersion,
+                        $"This MivoTix add-in speaks link protocol {RevitLink.Protocol}; update the add-in or the connector."));
                     return;
                 }
 
                 switch (request.Method)
                 {
-                    case "info":
-                        Send(new LinkReply { Kind = "info", Info = _watch.Info(_queue.Busy) });
+                    case LinkMethods.Info:
+                        Send(new LinkReply { Kind = LinkReplyKinds.Info, Info = _watch.Info(_queue.Busy) });
                         break;
 
-                    case "push":
+                    case LinkMethods.Push:
                         Send(await PushAsync(request.Push, Send).ConfigureAwait(false));
                         break;
 
                     default:
-                        Send(LinkReply.Fail("PAYLOAD_INVALID", $"Unknown request '{request.Method}'."));
+                        Send(LinkReply.Fail(LinkErrors.PayloadInvalid, $"Unknown request '{request.Method}'."));
                         break;
                 }
             }
@@ -187,13 +187,13 @@ internal sealed class LinkServer : IDisposable
     {
         if (Check(push) is { } problem)
         {
-            return LinkReply.Fail("PAYLOAD_INVALID", problem);
+            return LinkReply.Fail(LinkErrors.PayloadInvalid, problem);
         }
 
         var job = new PushJob(push!, send);
         if (!_queue.TryQueue(job))
         {
-            return LinkReply.Fail("TARGET_BUSY",
+            return LinkReply.Fail(LinkErrors.TargetBusy,
                 "Another push into this Revit is still running.");
         }
 
@@ -206,7 +206,7 @@ internal sealed class LinkServer : IDisposable
         // flow.
         if (!await Task.Run(() => _queue.WaitForStart(job)).ConfigureAwait(false))
         {
-            return LinkReply.Fail("TARGET_BUSY",
+            return LinkReply.Fail(LinkErrors.TargetBusy,
                 "Revit is busy: a dialog, an edit mode or another command is open. Finish it in Revit, then push again.");
         }
 
@@ -217,7 +217,7 @@ internal sealed class LinkServer : IDisposable
             LastPushAt = DateTime.Now;
             LastPushText = $"{result.Members} members into {result.Document}" + (result.Ok ? "" : " (with problems)");
             _log.Info($"Push {push.PushId} done: ok={result.Ok}, {result.Members} members, {result.Warnings.Count} warnings, {result.Errors.Count} errors");
-            return new LinkReply { Kind = "result", Result = result };
+            return new LinkReply { Kind = LinkReplyKinds.Result, Result = result };
         }
         catch (LinkException e)
         {
@@ -225,7 +225,7 @@ internal sealed class LinkServer : IDisposable
         }
         catch (Exception e)
         {
-            return LinkReply.Fail("INTERNAL", $"Revit refused the push: {e.Message}");
+            return LinkReply.Fail(LinkErrors.Internal, $"Revit refused the push: {e.Message}");
         }
     }
 

@@ -34,14 +34,14 @@ internal sealed partial class ModelWriter
         var watch = System.Diagnostics.Stopwatch.StartNew();
         // Throws when no project is open, so nothing below needs a null check on the document.
         var target = _app.ActiveUIDocument?.Document
-            ?? throw new LinkException("NO_TARGET", "No project is open in Revit.");
+            ?? throw new LinkException(LinkErrors.NoDocument, "No project is open in Revit.");
         if (target.IsFamilyDocument)
         {
-            throw new LinkException("NO_TARGET", "A family is open in Revit. Open a project to push into.");
+            throw new LinkException(LinkErrors.NoDocument, "A family is open in Revit. Open a project to push into.");
         }
         if (target.IsReadOnly)
         {
-            throw new LinkException("NO_TARGET", target.Title + " is read-only.");
+            throw new LinkException(LinkErrors.NoDocument, target.Title + " is read-only.");
         }
 
         var result = new LinkResult { Document = target.Title };
@@ -166,7 +166,7 @@ internal sealed partial class ModelWriter
             .OrderBy(l => l.Elevation).ToList();
         if (levels.Count == 0)
         {
-            throw new LinkException("PAYLOAD_INVALID", "The project has no level. Add a level, then push again.");
+            throw new LinkException(LinkErrors.PayloadInvalid, "The project has no level. Add a level, then push again.");
         }
         // Picks the highest level at or below the lowest member point, with 1e-6 of tolerance.
         // When every level sits above the model, the lowest level is used instead.

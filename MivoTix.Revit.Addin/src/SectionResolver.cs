@@ -111,7 +111,7 @@ internal sealed class SectionResolver
     private FamilySymbol Fallback(LinkSection section, List<FamilySymbol> framing)
     {
         var first = framing.FirstOrDefault()
-            ?? throw new LinkException("PAYLOAD_INVALID", "The project has no structural framing family. Load one, then push again.");
+            ?? throw new LinkException(LinkErrors.PayloadInvalid, "The project has no structural framing family. Load one, then push again.");
         _warnings.Add($"Section {section.Name} (shape {section.Shape}) has no family here; it was given {first.FamilyName}: {first.Name}.");
         return first;
     }
