@@ -16,13 +16,13 @@ namespace MivoTix.Revit.Addin;
 internal sealed partial class ModelWriter
 {
     private readonly UIApplication _app;
-    private readonly System.Action<LinkReply> _send;
+    private readonly Action<LinkReply> _send;
     private readonly AddinLog _log;
 
     /// <summary>Shorter members are skipped rather than placed at zero length.</summary>
     private const double MinLength = 1e-3;
 
-    public ModelWriter(UIApplication app, System.Action<LinkReply> send, AddinLog log)
+    public ModelWriter(UIApplication app, Action<LinkReply> send, AddinLog log)
     {
         _app = app;
         _send = send;
@@ -177,7 +177,7 @@ internal sealed partial class ModelWriter
     /// Create the framing instance, falling back to the other structural type
     /// when the family rejects the requested one.
     /// </summary>
-    private Autodesk.Revit.DB.FamilyInstance? Create(
+    private FamilyInstance? Create(
         Document doc, Line line, FamilySymbol type, Level level, LinkMember m, List<string> errors)
     {
         // Web members try Brace first, and every other role tries Beam first.
@@ -220,9 +220,7 @@ internal sealed partial class ModelWriter
         var faces = XYZ.BasisX;
         foreach (var v in verticals)
         {
-            double sh;
-            double sb;
-            (sh, sb) = (v.Section.H, v.Section.Bf);
+            var (sh, sb) = (v.Section.H, v.Section.Bf);
             if (Math.Abs(sh - sb) < 0.1 * Math.Max(sh, sb))
             {
                 continue; // a near-square section reads the same either way round
@@ -235,10 +233,8 @@ internal sealed partial class ModelWriter
                 continue;
             }
 
-            double bx;
-            double by;
-            bx = box.Max.X - box.Min.X;
-            by = box.Max.Y - box.Min.Y;
+            var bx = box.Max.X - box.Min.X;
+            var by = box.Max.Y - box.Min.Y;
             // The box test uses a looser 5% margin because it compares overall extents in plan.
             if (Math.Abs(bx - by) < 0.05 * Math.Max(bx, by))
             {
