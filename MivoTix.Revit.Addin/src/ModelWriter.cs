@@ -11,7 +11,7 @@ namespace MivoTix.Revit.Addin;
 /// <summary>
 /// Writes one payload into the active project as structural framing family
 /// instances, inside a single transaction. In replace mode it first deletes what
-/// earlier pushes placed; add mode leaves the model's existing elements alone.
+/// earlier pushes placed; append mode leaves the model's existing elements alone.
 /// </summary>
 internal sealed partial class ModelWriter
 {
